@@ -567,7 +567,7 @@ namespace Dalvelia.Monitor.AppMonitor
             if (m_ackFormTab.Contains(schemeNo))
             {
                 ArrayList al = (ArrayList)m_ackFormTab[schemeNo];
-                foreach (FormAck ack in al)
+                foreach (FormAck ack in al.ToArray())
                 {
                     ack.CloseWin();
                 }

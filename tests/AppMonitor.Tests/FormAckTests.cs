@@ -87,5 +87,19 @@ namespace Dalvelia.Monitor.AppMonitor.Tests
                     Assert.DoesNotContain(rig.Lines, l => l.StartsWith("AddEvent"));
                 }
         }
+
+        [Fact]
+        public void ATimeoutClosesEveryDialogOfItsSchemeOnly()
+        {
+            using (MonitorRig rig = new MonitorRig())
+            {
+                rig.Monitor.SetReceiveData(0, Request(5, "消防", "请确认"));
+                rig.Monitor.SetReceiveData(0, Request(5, "消防", "再确认"));
+                rig.Monitor.SetReceiveData(0, Request(6, "排烟", "请确认"));
+                Assert.True(rig.WaitFor(() => rig.Dialogs.Length == 3));
+                rig.Monitor.SetReceiveData(0, new byte[] { 0, 0, 1, 3, 5, 0, 0, 0 });
+                Assert.Equal("排烟", Find(rig.Dialogs.Single(), "labSchemeName").Text);
+            }
+        }
 	}
 }
