@@ -16,7 +16,7 @@ namespace Dalvelia.Monitor.AppMonitor.Tests
                     Assert.Contains(dev + " Init", rig.Lines);
                     Assert.Contains(dev + " Start", rig.Lines);
                 }
-                Assert.True(rig.WaitFor(() => rig.Log.ToString().Contains("dev2 SecondDeal")));
+                Assert.True(rig.WaitFor(() => { lock (rig.Log) return rig.Log.ToString().Contains("dev2 SecondDeal"); }));
                 Assert.DoesNotContain(rig.Lines, l => l.StartsWith("dev0"));
             }
         }
