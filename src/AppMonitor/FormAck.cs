@@ -225,7 +225,7 @@ namespace Dalvelia.Monitor.AppMonitor
             int descLen = ReadByte(ref datapos) + ReadByte(ref datapos) * 256;
             tbDesc.Text = ReadString(ref datapos, descLen);
 
-            if (datapos > m_reqPack.Length)
+            if (datapos >= m_reqPack.Length)
             {
                 btnAllow.Enabled = false;
                 btnDeny.Enabled = false;

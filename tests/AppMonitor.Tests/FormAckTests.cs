@@ -60,12 +60,13 @@ namespace Dalvelia.Monitor.AppMonitor.Tests
         }
 
         [Fact]
-        public void ARequestThatEndsInsideTheHintIsForInformationOnly()
+        public void ARequestThatEndsInsideOrRightAfterTheHintIsForInformationOnly()
         {
+            foreach (int cut in new[] { 3, 1 })
             using (MonitorRig rig = new MonitorRig())
             {
                 byte[] request = Request(5, "消防", "请确认方案");
-                rig.Monitor.SetReceiveData(0, request.Take(request.Length - 3).ToArray());
+                rig.Monitor.SetReceiveData(0, request.Take(request.Length - cut).ToArray());
                 Assert.True(rig.WaitFor(() => rig.Dialogs.Length == 1));
                 Form dialog = rig.Dialogs[0];
                 Assert.False(Find(dialog, "btnAllow").Enabled);
