@@ -194,7 +194,7 @@ namespace Dalvelia.Monitor.AppMonitor
                 MapObject mapObj = (MapObject)obj;
                 if (mapObj.ElementStyle == 0) //非长方形图标不做后续处理
                     return;
-                MonitorDevice device = (MonitorDevice)mapObj.GetAppObject(2);
+                MonitorDevice device = (MonitorDevice)mapObj.GetAppObject(m_appObjID);
                 if (device == null) //无对应设备管理界面
                     return;
                 device.ShowContextMenu(mouseX, mouseY);
@@ -218,7 +218,7 @@ namespace Dalvelia.Monitor.AppMonitor
                 MapObject mapObj = (MapObject)obj;
                 if (mapObj.ElementStyle == 0) //非长方形图标不做后续处理
                     return;
-                MonitorDevice device = (MonitorDevice)mapObj.GetAppObject(2);
+                MonitorDevice device = (MonitorDevice)mapObj.GetAppObject(m_appObjID);
                 if (device == null) //无对应设备管理界面
                     return;
                 device.ShowWindow();
@@ -332,7 +332,7 @@ namespace Dalvelia.Monitor.AppMonitor
                 isOk = true;
                 try
                 {
-                    monDevice = (MonitorDevice)mapObject.GetAppObject(2);
+                    monDevice = (MonitorDevice)mapObject.GetAppObject(m_appObjID);
                     if (monDevice == null)
                     {
                         continue;
@@ -436,8 +436,8 @@ namespace Dalvelia.Monitor.AppMonitor
                             continue;
 
                         //查找相关设备
-                        int socketId = (int)data[0] * 256 + (int)data[1];
-                        int deviceCode = (int)data[2] * 256 + (int)data[3];
+                        int socketId = data[0] * 256 + data[1];
+                        int deviceCode = data[2] * 256 + data[3];
                         string key = socketId.ToString() + "@" + deviceCode.ToString();
                         ArrayList al = (ArrayList)m_devTab[key];
                         if (al == null)
