@@ -96,7 +96,7 @@ namespace Dalvelia.Monitor.AppMonitor
 
             ackTimer = new System.Windows.Forms.Timer();
             ackTimer.Interval = 1000;
-            ackTimer.Tick += new System.EventHandler(this.timer1_Tick);
+            ackTimer.Tick += new System.EventHandler(this.ackTimer_Tick);
 
             //创建数据处理任务线程
             dealEvent = new AutoResetEvent(false);
@@ -258,7 +258,7 @@ namespace Dalvelia.Monitor.AppMonitor
                             if (data.Length < i + 4)
                                 break;
                             int schemeNo = data[i++] + data[i++] * 256 + data[i++] * 65536 + data[i++] * 65536 * 256;
-                            CloseAskForm(schemeNo);
+                            CloseAckForm(schemeNo);
                             break;
                     }
                     break;
@@ -531,7 +531,7 @@ namespace Dalvelia.Monitor.AppMonitor
         }
         #endregion
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void ackTimer_Tick(object sender, EventArgs e)
         {
             //处理联动确认事件
             if (m_hasAckReq)
@@ -562,7 +562,7 @@ namespace Dalvelia.Monitor.AppMonitor
         /// 当方案确认超时时关闭相关的窗口
         /// </summary>
         /// <param name="schemeNo">方案号</param>
-        private void CloseAskForm(int schemeNo)
+        private void CloseAckForm(int schemeNo)
         {
             if (m_ackFormTab.Contains(schemeNo))
             {
