@@ -26,7 +26,7 @@ namespace Dalvelia.Monitor.AppMonitor
         IFrame m_iFrame = null;
         MapMonitor m_appMonitor = null;
         byte[] m_reqPack;
-        string m_optName;
+        string m_optNo;
         int m_schemeNo;
 
 		// 必需的设计器变量。
@@ -38,7 +38,7 @@ namespace Dalvelia.Monitor.AppMonitor
 
         #region 窗体初始化
 
-        public FormAck(MapMonitor appObj, IFrame iFrame, byte[] data, string optName)
+        public FormAck(MapMonitor appObj, IFrame iFrame, byte[] data, string optNo)
         {
             //
             // Windows 窗体设计器支持所必需的
@@ -48,7 +48,7 @@ namespace Dalvelia.Monitor.AppMonitor
             this.m_appMonitor = appObj;
             this.m_iFrame = iFrame;
             this.m_reqPack = data;
-            this.m_optName = optName;
+            this.m_optNo = optNo;
         }
 
 		/// <summary>
@@ -301,16 +301,16 @@ namespace Dalvelia.Monitor.AppMonitor
             else
                 sdata[4] = 0;
 
-            int mask = 0;
+            int optNo = 0;
             try
             {
-                mask = int.Parse(m_optName);
+                optNo = int.Parse(m_optNo);
             }
             catch { }
-            sdata[5] = (byte)(mask & 0x00ff);
-            sdata[6] = (byte)((mask>>8) & 0x00ff);
-            sdata[7] = (byte)((mask>>16) & 0x00ff);
-            sdata[8] = (byte)((mask>>24) & 0x00ff);
+            sdata[5] = (byte)(optNo & 0x00ff);
+            sdata[6] = (byte)((optNo>>8) & 0x00ff);
+            sdata[7] = (byte)((optNo>>16) & 0x00ff);
+            sdata[8] = (byte)((optNo>>24) & 0x00ff);
             m_appMonitor.TransmitSend(1, 3, 2, sdata);
         }
 
